@@ -231,7 +231,7 @@ public sealed class AdminController : ControllerBase
                 }
                 else
                 {
-                    var sent = await m.EmailPayLinkAsync(sub, manual: false).ConfigureAwait(false);
+                    var sent = await m.EmailPayLinkAsync(sub, suspended: false).ConfigureAwait(false);
                     error = sent ? null : L.T("E-mailul nu a plecat (adresă lipsă sau SMTP neconfigurat în Înregistrare).", "The e-mail was not sent (no address, or SMTP not configured in Registration).");
                 }
                 break;

@@ -88,12 +88,16 @@ public sealed class BillingManager
     /// A test factory replaces the real client. Otherwise the stored secret key is used, and this
     /// throws if none is set.
     /// </summary>
-    public StripeBilling Stripe() => new(_clientFactory?.Invoke() ?? new StripeClient(Secrets.Current.StripeSecretKey!, apiBase: ApiBase()));
+    public StripeBilling Stripe() => new(_clientFactory?.Invoke() ?? new StripeClient(Secrets.Current.StripeSecretKey!, baseUri: ApiBase()));
 
-    /// <summary>The default endpoint.</summary>
+    /// <summary>
+    /// The Stripe API base stored with the secrets (StripeApiBase), ending in '/' so the client's
+    /// relative paths resolve under it; null when none is stored, which keeps Stripe's own address.
+    /// </summary>
     private static Uri? ApiBase()
     {
-        return null;
+        var stored = Secrets.Current.StripeApiBase?.Trim();
+        return string.IsNullOrEmpty(stored) ? null : new Uri(stored.TrimEnd('/') + "/");
     }
 
     /// <summary>What the ticket is called on invoices and inside the portal.</summary>
@@ -178,7 +182,7 @@ public sealed class BillingManager
         }
 
         SaveSettings();
-        var message = $"{account.Name} ({account.Id}{(stripe.Client.IsTestMode ? ", test" : string.Empty)}): {prices.Count} prețuri active";
+        var message = $"{account.DisplayName} ({account.Id}{(stripe.Client.IsTestMode ? ", test" : string.Empty)}): {prices.Count} prețuri active";
         Journal("catalog", null, message);
         return message;
     }
@@ -229,7 +233,7 @@ public sealed class BillingManager
         });
 
         // No access until paid: the plugin policy is what keeps the account out of the library.
-        Policy.Apply(userId, allowed: false, devices: 0);
+        Policy.Apply(userId, allow: false, devices: 0);
         return PageUrl(IssueLink(userId, TimeSpan.FromDays(7)));
     }
 
@@ -357,6 +361,92 @@ public sealed class BillingManager
         // is used across awaits.
         await ProcessEventAsync(doc.RootElement.Clone(), ct).ConfigureAwait(false);
         return true;
+    }
+
+    /// <summary>
+    /// Catches up with Stripe (payments missed on the way) and runs the periodic work: the events since
+    /// the last pass, with <paramref name="full"/> every tracked subscription read again, then access
+    /// re-evaluated, reminders sent and long-suspended accounts deleted. "skipped" when nothing may run.
+    /// </summary>
+    public async Task<string> ReconcileAsync(bool full, CancellationToken ct)
+    {
+        if (!LicenseGate.AllowsFull || !Settings.Enabled || !IsConfigured)
+        {
+            return "skipped";
+        }
+
+        try
+        {
+            var stripe = Stripe();
+
+            // A few minutes of overlap catch events created while the last pass ran; ProcessEventAsync
+            // drops those already applied. The first pass looks one day back.
+            var since = Store.Read(d => d.LastReconcileAt)?.AddMinutes(-5) ?? DateTimeOffset.UtcNow.AddDays(-1);
+            var events = await stripe.EventsSinceAsync(since, ct).ConfigureAwait(false);
+            foreach (var evt in events)
+            {
+                await ProcessEventAsync(evt, ct).ConfigureAwait(false);
+                Store.Write(d => d.LastEventId = StripeClient.Str(evt, "id"));
+            }
+
+            var refreshed = 0;
+            if (full)
+            {
+                var ids = Store.Read(d => d.Subscribers.Where(s => s.SubscriptionId is not null).Select(s => s.SubscriptionId!).ToList());
+                foreach (var id in ids)
+                {
+                    if (await stripe.GetSubscriptionAsync(id, ct).ConfigureAwait(false) is { } sub)
+                    {
+                        ApplySubscription(sub);
+                        refreshed++;
+                    }
+                }
+            }
+
+            // Evaluated again even when no event came, so a past_due account loses access once
+            // GraceDays have passed.
+            foreach (var userId in Store.Read(d => d.Subscribers.Where(s => !s.Exempt).Select(s => s.UserId).ToList()))
+            {
+                Evaluate(userId);
+            }
+
+            var reminded = await SendRemindersAsync().ConfigureAwait(false);
+
+            // The Jellyfin account of a subscriber suspended for longer than DeleteSuspendedAfterDays is
+            // deleted; Jellyfin's user-deleted event then removes the record through OnUserDeletedAsync.
+            var deleted = 0;
+            var days = Settings.DeleteSuspendedAfterDays;
+            if (days > 0)
+            {
+                var now = DateTimeOffset.UtcNow;
+                var expired = Store.Read(d => d.Subscribers
+                    .Where(s => !s.Exempt && s.Access == AccessDecision.Suspended && s.SuspendedAt is { } at && now - at > TimeSpan.FromDays(days))
+                    .ToList());
+                foreach (var sub in expired)
+                {
+                    if (await Policy.DeleteAsync(sub.UserId).ConfigureAwait(false))
+                    {
+                        Journal("delete", sub, L.T($"Contul Jellyfin a fost șters după {days} zile de suspendare", $"The Jellyfin account was deleted after {days} days suspended"));
+                        deleted++;
+                    }
+                }
+            }
+
+            Store.Write(d =>
+            {
+                d.LastReconcileAt = DateTimeOffset.UtcNow;
+                d.LastReconcileError = null;
+            });
+            return L.T(
+                $"{events.Count} evenimente, {refreshed} abonamente recitite, {reminded} mementouri, {deleted} conturi șterse",
+                $"{events.Count} events, {refreshed} subscriptions re-read, {reminded} reminders, {deleted} accounts deleted");
+        }
+        catch (Exception ex) when (ex is StripeException or System.Net.Http.HttpRequestException)
+        {
+            _logger.LogWarning("Cashier: reconcilierea a eșuat: {0}", ex.Message);
+            Store.Write(d => d.LastReconcileError = ex.Message);
+            return "error: " + ex.Message;
+        }
     }
 
     /// <summary>Applies one verified Stripe event. Exposed for tests.</summary>
@@ -510,7 +600,7 @@ public sealed class BillingManager
                 : default;
             var periodEnd = StripeClient.Time(StripeClient.Obj(first, "period"), "end");
             // The mail is not awaited, so a slow mail server never holds the event lock.
-            _ = SendCustomerMailAsync(sub, CustomerMail.Kind.Started, new CustomerMail.Details
+            _ = SendCustomerMailAsync(sub, CustomerMail.Kind.Paid, new CustomerMail.Details
             {
                 Amount = amountText,
                 InvoiceUrl = url,
@@ -668,7 +758,7 @@ public sealed class BillingManager
         // Entitlement became real — only now may a self-registered account finish.
         if (allowed && sub.FromRegistration && Registration.IsReady)
         {
-            var activation = Registration.Activate(userId, requester: "Cashier");
+            var activation = Registration.Activate(userId, by: "Cashier");
             if (activation is not (null or "not_found" or "not_waiting"))
             {
                 _logger.LogWarning("Cashier: Înregistrare nu a putut activa contul {0}: {1}", sub.Username, activation);
@@ -880,7 +970,7 @@ public sealed class BillingManager
             });
             // Released accounts get full access back. Zero devices is passed here as elsewhere
             // when access is granted without a plan.
-            Policy.Apply(userId, allowed: true, devices: 0);
+            Policy.Apply(userId, allow: true, devices: 0);
             return null;
         }
 
@@ -928,7 +1018,7 @@ public sealed class BillingManager
         // accounts and would not apply the policy.
         if (flag == "exempt" && value)
         {
-            Policy.Apply(userId, allowed: true, devices: 0);
+            Policy.Apply(userId, allow: true, devices: 0);
         }
 
         Evaluate(userId);
@@ -939,7 +1029,7 @@ public sealed class BillingManager
     /// E-mails a seven-day wallet link to a subscriber on demand: a forgotten password, a completed payment, or
     /// someone who cannot remember where the page is.
     /// </summary>
-    public async Task<bool> EmailPayLinkAsync(Subscriber sub, bool suspended)
+    public async Task<bool> EmailPayLinkAsync(Subscriber sub, bool suspended = false)
     {
         if (string.IsNullOrEmpty(sub.Email) || !Registration.IsReady || PublicBase.Length == 0)
         {

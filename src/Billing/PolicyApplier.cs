@@ -85,6 +85,19 @@ public sealed class PolicyApplier
         return true;
     }
 
+    /// <summary>Deletes the Jellyfin account; false when it is missing or an administrator's.</summary>
+    public async Task<bool> DeleteAsync(string userId)
+    {
+        var user = Find(userId);
+        if (user is null || IsAdmin(user))
+        {
+            return false;
+        }
+
+        await JellyfinUserCompat.DeleteUser(_users, user).ConfigureAwait(false);
+        return true;
+    }
+
     /// <summary>Dacă actualizarea politicii vine chiar de la noi.</summary>
     public bool IsOwnUpdate(User user) => _updating.ContainsKey(user.InternalId);
 }

@@ -31,10 +31,10 @@ public sealed class LogsController : ControllerBase
     }
 
     // Cel mai recent fișier de jurnal Jellyfin (embyserver*.txt sau *.log).
-    private FileInfo? CurrentLog()
+    internal static FileInfo? CurrentLog(IApplicationPaths paths)
     {
         // A missing log directory means no log, not an error.
-        DirectoryInfo dir = new DirectoryInfo(_paths.LogDirectoryPath);
+        DirectoryInfo dir = new DirectoryInfo(paths.LogDirectoryPath);
 
         if (!dir.Exists)
         {
@@ -54,7 +54,7 @@ public sealed class LogsController : ControllerBase
     /// Citește fișierul linie cu linie, deschis doar pentru citire și partajat <c>Read|Write|Delete</c>,
     /// ca Jellyfin să poată scrie și roti jurnalul în timpul citirii.
     /// </summary>
-    private static IEnumerable<string> ReadShared(FileInfo f)
+    internal static IEnumerable<string> ReadShared(FileInfo f)
     {
         using FileStream fs = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         using StreamReader sr = new StreamReader(fs, Encoding.UTF8);
@@ -68,7 +68,7 @@ public sealed class LogsController : ControllerBase
     }
 
     // O linie e a plugin-ului dacă conține unul dintre marcheri.
-    static bool IsOurs(string line) =>
+    internal static bool IsOurs(string line) =>
         Markers.Any(m => line.Contains(m, StringComparison.OrdinalIgnoreCase));
 
     // ----- Diagnostic logs -----
@@ -121,7 +121,7 @@ public sealed class LogsController : ControllerBase
     {
         request ??= new GetPluginLogTail();
 
-        FileInfo? log = CurrentLog();
+        FileInfo? log = CurrentLog(_paths);
 
         if (log is null)
         {
@@ -150,7 +150,7 @@ public sealed class LogsController : ControllerBase
         request ??= new GetPluginLogExport();
 
         // Unlike Tail, a missing log is an exception here, not a placeholder.
-        FileInfo log = CurrentLog() ?? throw new FileNotFoundException(Localization.L.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found."));
+        FileInfo log = CurrentLog(_paths) ?? throw new FileNotFoundException(Localization.L.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found."));
 
         // Fără fișiere temporare: folosim ReadShared direct.
         string header = $"# Cashier {LicenseConfig.PluginVersion} · Jellyfin log {log.Name} · exportat {DateTimeOffset.UtcNow:u} · server {LicenseGate.Client?.ServerId}\n";

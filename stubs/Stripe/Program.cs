@@ -1,0 +1,1 @@
+await Stubs.Stripe.StripeStub.Build(args).RunAsync();
