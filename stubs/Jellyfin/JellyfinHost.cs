@@ -80,6 +80,20 @@ public static class JellyfinHost
 
         var app = builder.Build();
         users.Services = app.Services;
+
+        // As Jellyfin's exception middleware: the error's message as plain text, the status by its kind.
+        app.Use(async (c, next) =>
+        {
+            try
+            {
+                await next(c);
+            }
+            catch (Exception e) when (!c.Response.HasStarted)
+            {
+                c.Response.StatusCode = e switch { ArgumentException => 400, FileNotFoundException => 404, _ => 500 };
+                await c.Response.WriteAsync(e.Message);
+            }
+        });
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapControllers();
