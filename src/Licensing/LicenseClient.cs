@@ -100,11 +100,7 @@ public sealed class LicenseClient
         if (result == "deactivated")
         {
             // The licence is released from this server: nothing of it stays here.
-            State.LicenseKey = null;
-            State.LicenseJson = null;
-            State.Signature = null;
-            State.ActivationId = null;
-            State.SessionSecret = null;
+            DropLicense();
             Save();
         }
 
@@ -144,15 +140,20 @@ public sealed class LicenseClient
     /// <summary>Drops key, licence and claim; the log consent stays.</summary>
     public void Forget()
     {
+        DropLicense();
+        State.ClaimToken = null;
+        State.ClaimExpiresAt = null;
+        State.CheckoutUrl = null;
+        Save();
+    }
+
+    private void DropLicense()
+    {
         State.LicenseKey = null;
         State.LicenseJson = null;
         State.Signature = null;
         State.ActivationId = null;
         State.SessionSecret = null;
-        State.ClaimToken = null;
-        State.ClaimExpiresAt = null;
-        State.CheckoutUrl = null;
-        Save();
     }
 
     public void SetAutoSendLogs(bool enabled)
