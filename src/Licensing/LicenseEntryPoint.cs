@@ -147,8 +147,9 @@ public sealed class LicenseEntryPoint : IHostedService, IDisposable
                 await Client.ClaimAsync(ct).ConfigureAwait(false);
             }
 
-            // Each newer version is tried once a run; Jellyfin loads it at its next start.
-            if (AutoUpdate == true && Client.UpdateAllowed && _updateTried != Client.State.LatestVersion)
+            // Each newer version is tried once a run; Jellyfin loads it at its next start. meta.json is
+            // read only when there is such a version.
+            if (Client.UpdateAllowed && _updateTried != Client.State.LatestVersion && AutoUpdate == true)
             {
                 _updateTried = Client.State.LatestVersion;
                 _logger.LogInformation("Cashier: actualizare la {0}: {1}", _updateTried, await Client.UpdateAsync(ct).ConfigureAwait(false));
