@@ -2,6 +2,7 @@ using System.Text.Json;
 using Cashier.Billing;
 using Cashier.Platform;
 using Cashier.Stripe;
+using Cashier.Tests.Api;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Users;
 using Xunit;
@@ -11,32 +12,24 @@ namespace Cashier.Tests.Billing;
 /// <summary>
 /// BillingManager and StripeBilling against the Stripe stand-in, on the host's live plugin. The licence
 /// gate stays shut, so what lies behind it is driven directly, as ProcessEventAsync is exposed for.
+/// The settings and secrets changed here are put back by <see cref="ApiTest"/>, as for the job tests.
 /// </summary>
 [Collection("Host")]
-public sealed class BillingTests : IDisposable
+public sealed class BillingTests : ApiTest
 {
     private const string Key = "sk_test_billing";
     private static readonly HttpClient Http = new();
-    private readonly HostFixture _host;
     private readonly StripeBilling _stripe = new(new StripeClient(Key, baseUri: new Uri(Stand.StripeApi)));
-    private readonly (string Key, string? Base) _secrets = (Secrets.Current.StripeSecretKey, Secrets.Current.StripeApiBase);
-    private readonly Plan[] _plans = Cfg.Plans;
 
     public BillingTests(HostFixture host)
+        : base(host)
     {
-        _host = host;
         Secrets.Update(s => (s.StripeSecretKey, s.StripeApiBase) = (Key, Stand.StripeApi));
     }
 
-    private static BillingManager M => CashierHost.Manager!;
+    private static BillingManager M => Manager;
 
     private static PluginConfiguration Cfg => Plugin.Instance!.Configuration;
-
-    public void Dispose()
-    {
-        Secrets.Update(s => (s.StripeSecretKey, s.StripeApiBase) = _secrets);
-        Cfg.Plans = _plans;
-    }
 
     [Fact]
     public async Task Catalog_MakesProductPricesAndPortal_AndReplacesThePriceWhoseAmountChanged()
@@ -68,7 +61,7 @@ public sealed class BillingTests : IDisposable
     public async Task PaidCheckout_LinksCustomer_EnablesUserWithPlanDevices_AndRecordsTheInvoiceOnce()
     {
         var plan = await PlanAsync();
-        var (user, _) = await _host.NewUserAsync("billing-paid");
+        var (user, _) = await Host.NewUserAsync("billing-paid");
         M.Policy.Apply(user, allow: false, devices: 0);
 
         var (customer, subscription) = await PayAsync(user, plan, M.ServerId);
@@ -87,7 +80,7 @@ public sealed class BillingTests : IDisposable
     public async Task PastDue_KeepsAccessInsideGrace_IsSuspendedPastIt_AndAnotherServersEventChangesNothing()
     {
         var plan = await PlanAsync();
-        var (user, _) = await _host.NewUserAsync("billing-late");
+        var (user, _) = await Host.NewUserAsync("billing-late");
         var (_, subscription) = await PayAsync(user, plan, M.ServerId);
         await FeedAsync(subscription);
 
@@ -101,7 +94,7 @@ public sealed class BillingTests : IDisposable
         Assert.Equal(AccessDecision.Suspended, M.Store.Read(d => SubscriptionStore.Find(d, user)!.Access));
         Assert.True(PolicyOf(user).IsDisabled);
 
-        var (other, _) = await _host.NewUserAsync("billing-other-server");
+        var (other, _) = await Host.NewUserAsync("billing-other-server");
         var payments = M.Store.Read(d => d.Payments.Count);
         await FeedAsync((await PayAsync(other, plan, "another-server")).Subscription);
         Assert.Null(M.Store.Read(d => SubscriptionStore.Find(d, other)));
@@ -112,16 +105,8 @@ public sealed class BillingTests : IDisposable
     [Fact]
     public async Task Reconcile_IsSkippedWhileTheLicenceRefuses()
     {
-        var enabled = Cfg.Enabled;
         Cfg.Enabled = true;
-        try
-        {
-            Assert.Equal("skipped", await M.ReconcileAsync(full: true, default));
-        }
-        finally
-        {
-            Cfg.Enabled = enabled;
-        }
+        Assert.Equal("skipped", await M.ReconcileAsync(full: true, default));
     }
 
     /// <summary>One plan, month-2 at 8.00 EUR, with its price made in the stand-in.</summary>
@@ -162,7 +147,7 @@ public sealed class BillingTests : IDisposable
 
     private UserPolicy PolicyOf(string id)
     {
-        var users = (IUserManager)_host.Services.GetService(typeof(IUserManager))!;
+        var users = (IUserManager)Host.Services.GetService(typeof(IUserManager))!;
         return users.GetUserPolicy(users.GetUserById(Guid.Parse(id))!);
     }
 }
