@@ -47,11 +47,15 @@ namespace Cashier.Platform
             {
                 var existing = users.GetUserById(userId) is { } u ? users.GetUserPolicy(u) : null;
 
-                // ??= fills only null; an empty string stays empty even if the stored policy has a
-                // value.
-                policy.AuthenticationProviderId ??= existing?.AuthenticationProviderId;
+                if (string.IsNullOrEmpty(policy.AuthenticationProviderId))
+                {
+                    policy.AuthenticationProviderId = existing?.AuthenticationProviderId;
+                }
 
-                policy.PasswordResetProviderId ??= existing?.PasswordResetProviderId;
+                if (string.IsNullOrEmpty(policy.PasswordResetProviderId))
+                {
+                    policy.PasswordResetProviderId = existing?.PasswordResetProviderId;
+                }
             }
 
             // Blocks on the async call; a caller in a synchronization-context thread could
@@ -66,12 +70,18 @@ namespace Cashier.Platform
         {
             var user = await users.CreateUserAsync(name).ConfigureAwait(false);
 
-            // The new user's defaults supply provider ids the caller left null.
+            // The new user's defaults supply provider ids the caller left null or empty.
             var defaults = users.GetUserPolicy(user);
 
-            policy.AuthenticationProviderId ??= defaults.AuthenticationProviderId;
+            if (string.IsNullOrEmpty(policy.AuthenticationProviderId))
+            {
+                policy.AuthenticationProviderId = defaults.AuthenticationProviderId;
+            }
 
-            policy.PasswordResetProviderId ??= defaults.PasswordResetProviderId;
+            if (string.IsNullOrEmpty(policy.PasswordResetProviderId))
+            {
+                policy.PasswordResetProviderId = defaults.PasswordResetProviderId;
+            }
 
             await users.UpdatePolicyAsync(user.Id, policy).ConfigureAwait(false);
 

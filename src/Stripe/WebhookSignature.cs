@@ -77,6 +77,12 @@ public static class WebhookSignature
 
         var ts = timestamp.Value;
 
+        // A timestamp past the last representable date is far outside any window.
+        if (ts > DateTimeOffset.MaxValue.ToUnixTimeSeconds())
+        {
+            return false;
+        }
+
         // Duration() makes the window symmetric: a timestamp 5 minutes in the future is rejected
         // just like one 5 minutes old.
         var age = now - DateTimeOffset.FromUnixTimeSeconds(ts);

@@ -74,6 +74,11 @@ public sealed class BillingTests : ApiTest
         Assert.Equal(2, PolicyOf(user).MaxActiveSessions);
         var paid = M.Store.Read(d => d.Payments.Where(p => p.UserId == user).ToList());
         Assert.Equal(("paid", 800L), (Assert.Single(paid).Outcome, paid[0].Amount));
+
+        // A policy handed over with empty provider ids keeps the stored ones.
+        var users = (IUserManager)Host.Services.GetService(typeof(IUserManager))!;
+        JellyfinUserCompat.UpdateUserPolicy(users, Guid.Parse(user), new UserPolicy { AuthenticationProviderId = "", PasswordResetProviderId = "" });
+        Assert.Equal(("Default", "Default"), (PolicyOf(user).AuthenticationProviderId, PolicyOf(user).PasswordResetProviderId));
     }
 
     [Fact]
