@@ -76,8 +76,7 @@ public sealed class BillingTests : ApiTest
         Assert.Equal(("paid", 800L), (Assert.Single(paid).Outcome, paid[0].Amount));
 
         // A policy handed over with empty provider ids keeps the stored ones.
-        var users = (IUserManager)Host.Services.GetService(typeof(IUserManager))!;
-        JellyfinUserCompat.UpdateUserPolicy(users, Guid.Parse(user), new UserPolicy { AuthenticationProviderId = "", PasswordResetProviderId = "" });
+        JellyfinUserCompat.UpdateUserPolicy(Users, Guid.Parse(user), new UserPolicy { AuthenticationProviderId = "", PasswordResetProviderId = "" });
         Assert.Equal(("Default", "Default"), (PolicyOf(user).AuthenticationProviderId, PolicyOf(user).PasswordResetProviderId));
     }
 
@@ -150,9 +149,8 @@ public sealed class BillingTests : ApiTest
 
     private static FormUrlEncodedContent Form(string status) => new([new("status", status)]);
 
+    private IUserManager Users => (IUserManager)Host.Services.GetService(typeof(IUserManager))!;
+
     private UserPolicy PolicyOf(string id)
-    {
-        var users = (IUserManager)Host.Services.GetService(typeof(IUserManager))!;
-        return users.GetUserPolicy(users.GetUserById(Guid.Parse(id))!);
-    }
+        => Users.GetUserPolicy(Users.GetUserById(Guid.Parse(id))!);
 }
