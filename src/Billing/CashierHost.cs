@@ -280,10 +280,10 @@ public sealed class CashierHost : IHostedService, IDisposable
 
         // Only the session that just started is stopped; the streams that were already playing
         // keep going.
-        _ = StopAsync(e.Session.Id, sub.Devices);
+        _ = StopPlaybackAsync(e.Session.Id, sub.Devices);
     }
 
-    private async Task StopAsync(string sessionId, int devices)
+    private async Task StopPlaybackAsync(string sessionId, int devices)
     {
         try
         {
