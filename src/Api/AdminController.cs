@@ -28,8 +28,6 @@ public sealed class AdminController : ControllerBase
     private static BillingManager Manager
         => CashierHost.Manager ?? throw new InvalidOperationException("Cashier nu a pornit.");
 
-    private static object Json<T>(T value) where T : class => value;
-
     /// <summary>Starea curentă pentru panoul de administrare.</summary>
     [HttpGet("Admin/Status")]
     public object GetAdminStatus([FromQuery] GetAdminStatus? request = null)
@@ -41,7 +39,7 @@ public sealed class AdminController : ControllerBase
         // counted separately, and exempt ones appear in neither count.
         var (active, suspended, revenue) = m.Store.Read(d =>
         {
-            var subscribers = d.Subscribers.Where(t => !t.Exempt && (t.Access == "active" || t.Access == "grace")).ToList();
+            var subscribers = d.Subscribers.Where(x => !x.Exempt && (x.Access == "active" || x.Access == "grace")).ToList();
             long revenue = 0;
             // Revenue sums only subscribers whose status is active, so grace-period access adds
             // nothing. A yearly plan counts as a twelfth of its amount per month; for example,
@@ -53,9 +51,9 @@ public sealed class AdminController : ControllerBase
                 var p = cfg.Plans.FirstOrDefault(p => p.Id == x.PlanId);
                 revenue += p == null ? 0 : p.Interval == "year" ? p.Amount / 12 : p.Amount;
             }
-            return (subscribers.Count, d.Subscribers.Count(by => !by.Exempt && by.Access == "suspended"), revenue);
+            return (subscribers.Count, d.Subscribers.Count(x => !x.Exempt && x.Access == "suspended"), revenue);
         });
-        return Json(new AdminStatus
+        return new AdminStatus
         {
             Licensed = LicenseGate.AllowsFull,
             LicenseReason = LicenseGate.Reason,
@@ -76,7 +74,7 @@ public sealed class AdminController : ControllerBase
             Active = active,
             Suspended = suspended,
             MonthlyRevenue = revenue
-        });
+        };
     }
 
     /// <summary>Salvează cheile (null la una o păstrează) și verifică prefixul cheii secrete.</summary>
@@ -84,24 +82,24 @@ public sealed class AdminController : ControllerBase
     public object PostSaveSecrets([FromBody] SaveSecrets? request = null)
     {
         // A missing body behaves like an empty request, so every key is kept.
-        var request2 = request ?? new SaveSecrets();
+        request ??= new SaveSecrets();
 
         Secrets.Update(x =>
         {
             // Null means keep the current value. An empty string is stored as given, except for
             // the API base, where empty clears the value back to null.
-            if (request2.StripeSecretKey != null) x.StripeSecretKey = request2.StripeSecretKey;
-            if (request2.StripeWebhookSecret != null) x.StripeWebhookSecret = request2.StripeWebhookSecret;
-            if (request2.StripeApiBase != null) x.StripeApiBase = request2.StripeApiBase.Length == 0 ? null : request2.StripeApiBase;
+            if (request.StripeSecretKey != null) x.StripeSecretKey = request.StripeSecretKey;
+            if (request.StripeWebhookSecret != null) x.StripeWebhookSecret = request.StripeWebhookSecret;
+            if (request.StripeApiBase != null) x.StripeApiBase = request.StripeApiBase.Length == 0 ? null : request.StripeApiBase;
         });
         // The prefix check runs after saving, so a key with the wrong prefix is still stored and
         // only reported as not ok.
         var key = Secrets.Current.StripeSecretKey;
         if (key.Length > 0 && !key.StartsWith("sk_", StringComparison.Ordinal) && !key.StartsWith("rk_", StringComparison.Ordinal))
         {
-            return Json(new AdminResult { Ok = false, Message = L.T("Cheia trebuie să înceapă cu sk_ sau rk_ (cheia secretă, nu cea publică pk_).", "The key must start with sk_ or rk_ (the secret key, not the publishable pk_ key).") });
+            return new AdminResult { Ok = false, Message = L.T("Cheia trebuie să înceapă cu sk_ sau rk_ (cheia secretă, nu cea publică pk_).", "The key must start with sk_ or rk_ (the secret key, not the publishable pk_ key).") };
         }
-        return Json(new AdminResult { Ok = true, Message = L.T("Salvat.", "Saved.") });
+        return new AdminResult { Ok = true, Message = L.T("Salvat.", "Saved.") };
     }
 
     /// <summary>Sincronizează produsul, prețurile și portalul în contul Stripe.</summary>
@@ -137,15 +135,15 @@ public sealed class AdminController : ControllerBase
     {
         try
         {
-            return Json(new AdminResult { Ok = true, Message = await action(HttpContext.RequestAborted).ConfigureAwait(false) });
+            return new AdminResult { Ok = true, Message = await action(HttpContext.RequestAborted).ConfigureAwait(false) };
         }
         catch (Cashier.Stripe.StripeException ex)
         {
-            return Json(new AdminResult { Ok = false, Message = "Stripe: " + ex.Message });
+            return new AdminResult { Ok = false, Message = "Stripe: " + ex.Message };
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.Net.Http.HttpRequestException or ArgumentException)
         {
-            return Json(new AdminResult { Ok = false, Message = ex.Message });
+            return new AdminResult { Ok = false, Message = ex.Message };
         }
     }
 
@@ -154,7 +152,7 @@ public sealed class AdminController : ControllerBase
     public object GetSubscribers([FromQuery] GetSubscribers? request = null)
     {
         var m = Manager;
-        var all = m.Store.Read(d => d.Subscribers.Select(x => x).ToList());
+        var all = m.Store.Read(d => d.Subscribers.ToList());
         // Ids of users who already have a subscriber record; these users and administrators are
         // left out of the Others list.
         var known = new HashSet<string>(all.Select(x => x.UserId), StringComparer.OrdinalIgnoreCase);
@@ -184,7 +182,7 @@ public sealed class AdminController : ControllerBase
             if (known.Contains(id) || _users.GetUserPolicy(u).IsAdministrator) continue;
             view.Others.Add(new UserChoice { Id = id, Name = u.Username });
         }
-        return Json(view);
+        return view;
     }
 
     /// <summary>Acțiunile din panoul de administrare pentru un abonat.</summary>
@@ -192,39 +190,39 @@ public sealed class AdminController : ControllerBase
     public async Task<object> PostSubscriberAction([FromBody] SubscriberAction? request = null)
     {
         // A missing body has an empty action and falls through to unknown_action.
-        var request2 = request ?? new SubscriberAction();
+        request ??= new SubscriberAction();
 
         var m = Manager;
         string? url = null;
         string? error;
-        switch (request2.Action)
+        switch (request.Action)
         {
             case "manage":
             case "unmanage":
                 // Manage and suspend/resume require a full license, while exempt, link and email
                 // do not.
                 LicenseGate.Require();
-                error = m.SetManaged(request2.UserId, request2.Action == "manage");
+                error = m.SetManaged(request.UserId, request.Action == "manage");
                 break;
             case "exempt":
             case "unexempt":
-                error = m.SetFlag(request2.UserId, "exempt", request2.Action == "exempt");
+                error = m.SetFlag(request.UserId, "exempt", request.Action == "exempt");
                 break;
             case "resume":
             case "suspend":
                 LicenseGate.Require();
-                error = m.SetFlag(request2.UserId, "suspend", request2.Action == "suspend");
+                error = m.SetFlag(request.UserId, "suspend", request.Action == "suspend");
                 break;
             case "link":
                 // A pay link is only issued when a public base is set, because the page URL is
                 // built on it. Issued links are valid for seven days.
                 error = string.IsNullOrEmpty(m.PublicBase) ? L.T("Setează mai întâi adresa publică.", "Set the public address first.") : null;
-                url = error == null ? m.PageUrl(m.IssueLink(request2.UserId, TimeSpan.FromDays(7)), null) : null;
+                url = error == null ? m.PageUrl(m.IssueLink(request.UserId, TimeSpan.FromDays(7)), null) : null;
                 break;
             case "email":
                 // The lookup returns a snapshot from the store read, and the e-mail is sent
                 // outside that read.
-                var sub = m.Store.Read(d => SubscriptionStore.Find(d, request2.UserId));
+                var sub = m.Store.Read(d => SubscriptionStore.Find(d, request.UserId));
                 if (sub == null)
                 {
                     error = "not_found";
@@ -241,7 +239,7 @@ public sealed class AdminController : ControllerBase
         }
         // Ok is true only when no error was set. The message is then the generic done text, and
         // Url is only filled by the link action.
-        return Json(new AdminResult { Ok = error == null, Message = error ?? L.T("Gata.", "Done."), Url = url });
+        return new AdminResult { Ok = error == null, Message = error ?? L.T("Gata.", "Done."), Url = url };
     }
 
     /// <summary>Ultimele incasări.</summary>
@@ -249,7 +247,7 @@ public sealed class AdminController : ControllerBase
     public object GetPayments([FromQuery] GetPayments? request = null)
     {
         // Newest first, assuming payments are appended in order, and capped at 500 entries.
-        return Json(Manager.Store.Read(d => d.Payments.AsEnumerable().Reverse().Take(500).ToList()));
+        return Manager.Store.Read(d => d.Payments.AsEnumerable().Reverse().Take(500).ToList());
     }
 
     /// <summary>Jurnalul de schimbări.</summary>
@@ -257,6 +255,6 @@ public sealed class AdminController : ControllerBase
     public object GetJournal([FromQuery] GetJournal? request = null)
     {
         // Newest first, capped at 500 entries like payments.
-        return Json(Manager.Store.Read(d => d.Journal.AsEnumerable().Reverse().Take(500).ToList()));
+        return Manager.Store.Read(d => d.Journal.AsEnumerable().Reverse().Take(500).ToList());
     }
 }
