@@ -243,7 +243,7 @@ public sealed class BillingManager
         // An account created with a Quick Connect code in hand gets logged in just after it pays. Remember
         // the code before any early return so a closed shop still finishes the login.
         var qc = new string([.. (quickConnectCode ?? string.Empty).Where(char.IsDigit)]);
-        var c = qc.Length == 6 ? "&qc=1" : string.Empty;
+        var qcQuery = qc.Length == 6 ? "&qc=1" : string.Empty;
         if (qc.Length == 6)
         {
             var qcUser = Policy.Find(userId);
@@ -297,10 +297,10 @@ public sealed class BillingManager
             Username = user.Name,
             ServerId = ServerId,
             CustomerId = existing?.CustomerId,
-            Email = existing?.Email ?? (reg is not null ? reg.GetValueOrDefault("email") : null),
+            Email = existing?.Email ?? reg?.GetValueOrDefault("email"),
             TrialDays = existing?.TrialUsed == true ? 0 : Math.Max(0, cfg.TrialDays),
-            SuccessUrl = PageUrl(link, "paid=1" + c),
-            CancelUrl = PageUrl(link, c.Length > 0 ? c[1..] : null),
+            SuccessUrl = PageUrl(link, "paid=1" + qcQuery),
+            CancelUrl = PageUrl(link, qcQuery.Length > 0 ? qcQuery[1..] : null),
             Locale = locale,
             AllowPromotionCodes = cfg.AllowPromotionCodes,
             CollectBillingAddress = cfg.CollectBillingAddress,
