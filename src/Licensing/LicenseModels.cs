@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Cashier.Localization;
@@ -253,7 +254,7 @@ public sealed class LicenseController : ControllerBase
                 // Array entries are flattened to strings with null as empty; a non-array value
                 // becomes a one-element array.
                 errors[kv.Key] = kv.Value is System.Text.Json.Nodes.JsonArray arr
-                    ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(arr, x => (string?)x ?? string.Empty))
+                    ? arr.Select(x => (string?)x ?? string.Empty).ToArray()
                     : new[] { kv.Value?.ToString() ?? string.Empty };
             }
         }
@@ -273,16 +274,14 @@ public sealed class LicenseController : ControllerBase
 
         var state = client.State;
 
-        var token = state.LicenseKey;
+        var key = state.LicenseKey;
 
         // True only when both versions parse and latest is strictly greater; "1.2" versus "1.2.0"
         // compares as older, not equal.
-        var latestRuns = !string.IsNullOrEmpty(state.LatestVersion)
+        var updateAvailable = !string.IsNullOrEmpty(state.LatestVersion)
             && System.Version.TryParse(state.LatestVersion, out var latest)
             && System.Version.TryParse(LicenseConfig.PluginVersion, out var running)
             && latest > running;
-
-        var latestDownloadAllowed = state.LatestDownloadAllowed;
 
         return new LicenseStatusDto
         {
@@ -296,8 +295,8 @@ public sealed class LicenseController : ControllerBase
 
             ServerId = client.ServerId,
 
-            KeyMasked = string.IsNullOrEmpty(token) ? null
-                : token[..Math.Min(9, token.Length)] + "…" + token[^5..],
+            KeyMasked = string.IsNullOrEmpty(key) ? null
+                : key[..Math.Min(9, key.Length)] + "…" + key[^5..],
 
             Kind = state.Kind,
 
@@ -323,9 +322,9 @@ public sealed class LicenseController : ControllerBase
 
             LatestVersion = state.LatestVersion,
 
-            UpdateAvailable = latestRuns,
+            UpdateAvailable = updateAvailable,
 
-            LatestDownloadAllowed = latestDownloadAllowed,
+            LatestDownloadAllowed = state.LatestDownloadAllowed,
 
             LockedRunning = state.LockedRunning,
 
@@ -336,7 +335,6 @@ public sealed class LicenseController : ControllerBase
             LatestReason = state.LatestReason,
 
             ActionError = (lastAction == "refused" || lastAction == "failed" || lastAction == "none")
-
                 ? client.ActionError : null,
 
             AutoUpdate = LicenseEntryPoint.Instance?.AutoUpdate,
