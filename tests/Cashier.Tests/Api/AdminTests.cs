@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cashier.Tests.Api;
 
-/// <summary>The admin's jobs in the dashboard (8–17).</summary>
+/// <summary>The admin's jobs in the dashboard.</summary>
 [Collection("Host")]
 public sealed class AdminTests(HostFixture host) : ApiTest(host)
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Cashier.Tests.Api;
 
-/// <summary>The licence page's jobs (18–31), at the licence stand-in's refusal.</summary>
+/// <summary>The licence page's jobs, at the licence stand-in's refusal.</summary>
 [Collection("Host")]
 public sealed class LicenseTests(HostFixture host) : ApiTest(host)
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cashier.Tests.Api;
 
-/// <summary>The pay site's jobs (1–7), anonymous as its visitors are.</summary>
+/// <summary>The pay site's jobs, anonymous as its visitors are.</summary>
 [Collection("Host")]
 public sealed class PublicTests(HostFixture host) : ApiTest(host)
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Cashier.Tests.Api;
 
-/// <summary>What the plugin does by itself in the running host (32–39), while the licence refuses.</summary>
+/// <summary>What the plugin does by itself in the running host, while the licence refuses.</summary>
 [Collection("Host")]
 public sealed class RunningTests(HostFixture host) : ApiTest(host)
 {
