@@ -47,15 +47,7 @@ namespace Cashier.Platform
             {
                 var existing = users.GetUserById(userId) is { } u ? users.GetUserPolicy(u) : null;
 
-                if (string.IsNullOrEmpty(policy.AuthenticationProviderId))
-                {
-                    policy.AuthenticationProviderId = existing?.AuthenticationProviderId;
-                }
-
-                if (string.IsNullOrEmpty(policy.PasswordResetProviderId))
-                {
-                    policy.PasswordResetProviderId = existing?.PasswordResetProviderId;
-                }
+                FillProviderIds(policy, existing);
             }
 
             // Blocks on the async call; a caller in a synchronization-context thread could
@@ -73,21 +65,27 @@ namespace Cashier.Platform
             // The new user's defaults supply provider ids the caller left null or empty.
             var defaults = users.GetUserPolicy(user);
 
-            if (string.IsNullOrEmpty(policy.AuthenticationProviderId))
-            {
-                policy.AuthenticationProviderId = defaults.AuthenticationProviderId;
-            }
-
-            if (string.IsNullOrEmpty(policy.PasswordResetProviderId))
-            {
-                policy.PasswordResetProviderId = defaults.PasswordResetProviderId;
-            }
+            FillProviderIds(policy, defaults);
 
             await users.UpdatePolicyAsync(user.Id, policy).ConfigureAwait(false);
 
             // Re-read so the returned user reflects the applied policy; it falls back to the
             // created instance if the lookup fails.
             return users.GetUserById(user.Id) ?? user;
+        }
+
+        /// <summary>Gives each provider id that is null or empty the one <paramref name="from"/> holds.</summary>
+        private static void FillProviderIds(UserPolicy policy, UserPolicy? from)
+        {
+            if (string.IsNullOrEmpty(policy.AuthenticationProviderId))
+            {
+                policy.AuthenticationProviderId = from?.AuthenticationProviderId;
+            }
+
+            if (string.IsNullOrEmpty(policy.PasswordResetProviderId))
+            {
+                policy.PasswordResetProviderId = from?.PasswordResetProviderId;
+            }
         }
 
         public static Task ChangePassword(this IUserManager users, User user, string password)
