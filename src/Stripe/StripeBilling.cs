@@ -97,7 +97,7 @@ public sealed class StripeBilling(StripeClient client)
         if (!string.IsNullOrEmpty(plan.StripePriceId)
             && plan.StripeAmount == plan.Amount
             && plan.StripeCurrency == currency
-            && await TrySetPriceActiveAsync(plan.StripePriceId!, plan.Active, ct).ConfigureAwait(false))
+            && await TrySetPriceActiveAsync(plan.StripePriceId, plan.Active, ct).ConfigureAwait(false))
         {
             return;
         }
@@ -106,7 +106,7 @@ public sealed class StripeBilling(StripeClient client)
         {
             // A missing old price is ignored here; any other Stripe error stops before a new price
             // is created.
-            await TrySetPriceActiveAsync(plan.StripePriceId!, false, ct).ConfigureAwait(false);
+            await TrySetPriceActiveAsync(plan.StripePriceId, false, ct).ConfigureAwait(false);
         }
 
         var created = await _client.PostAsync(
@@ -403,7 +403,7 @@ public sealed class StripeBilling(StripeClient client)
         var form = new List<KeyValuePair<string, string>>
         {
             new("url", url),
-            new("api_version", "2025-03-31.basil"),
+            new("api_version", StripeClient.ApiVersion),
             new("description", "Cashier for Jellyfin (" + serverId + ")"),
             new("metadata[jellyfin_server_id]", serverId),
             new("metadata[created_by]", "cashier")
