@@ -84,14 +84,14 @@ public sealed class CashierHost : IHostedService, IDisposable
     {
         Cashier.Localization.L.Culture = () => _serverConfig.Configuration?.UICulture;
 
-        var cfg = Plugin.Instance
+        var plugin = Plugin.Instance
             ?? throw new InvalidOperationException("Plugin-ul nu este incarcat.");
 
-        Secrets.Init(cfg.StoreDirectory);
+        Secrets.Init(plugin.StoreDirectory);
 
         var manager = new BillingManager(
             _appHost.SystemId,
-            new SubscriptionStore(cfg.StoreDirectory),
+            new SubscriptionStore(plugin.StoreDirectory),
             new PolicyApplier(_users, _logger),
             new RegistrationLink(),
             _logger);
