@@ -110,12 +110,7 @@ public sealed class AdminController : ControllerBase
     /// <summary>Configurează webhook-ul Stripe către acest server.</summary>
     [HttpPost("Admin/Webhook")]
     public Task<object> PostConfigureWebhook([FromBody] ConfigureWebhook? request = null)
-        => Run(async ct =>
-        {
-            var prefix = L.T("Webhook creat: ", "Webhook created: ");
-            var id = await Manager.ConfigureWebhookAsync(ct).ConfigureAwait(false);
-            return prefix + id;
-        });
+        => Run(async ct => L.T("Webhook creat: ", "Webhook created: ") + await Manager.ConfigureWebhookAsync(ct).ConfigureAwait(false));
 
     /// <summary>Trage istoricul recent din Stripe (plăți ratate pe drum).</summary>
     [HttpPost("Admin/Reconcile")]
