@@ -39,7 +39,7 @@ public sealed class AdminController : ControllerBase
         // counted separately, and exempt ones appear in neither count.
         var (active, suspended, revenue) = m.Store.Read(d =>
         {
-            var subscribers = d.Subscribers.Where(x => !x.Exempt && (x.Access == "active" || x.Access == "grace")).ToList();
+            var subscribers = d.Subscribers.Where(x => !x.Exempt && (x.Access == AccessDecision.Active || x.Access == AccessDecision.Grace)).ToList();
             long revenue = 0;
             // Revenue sums only subscribers whose status is active, so grace-period access adds
             // nothing. A yearly plan counts as a twelfth of its amount per month; for example,
@@ -51,7 +51,7 @@ public sealed class AdminController : ControllerBase
                 var p = cfg.Plans.FirstOrDefault(p => p.Id == x.PlanId);
                 revenue += p == null ? 0 : p.Interval == "year" ? p.Amount / 12 : p.Amount;
             }
-            return (subscribers.Count, d.Subscribers.Count(x => !x.Exempt && x.Access == "suspended"), revenue);
+            return (subscribers.Count, d.Subscribers.Count(x => !x.Exempt && x.Access == AccessDecision.Suspended), revenue);
         });
         return new AdminStatus
         {

@@ -214,7 +214,7 @@ public sealed partial class PublicController : ControllerBase
                 {
                     Username = user.Username,
                     Status = sub?.Status ?? SubscriptionStatus.None,
-                    Access = sub?.Access ?? "exempt",
+                    Access = sub?.Access ?? AccessDecision.Exempt,
                     PlanId = sub?.PlanId,
                     Devices = sub?.Devices ?? 0,
                     Interval = sub?.Interval,

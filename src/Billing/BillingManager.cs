@@ -748,7 +748,7 @@ public sealed class BillingManager
 
         // Exempt accounts are left exactly as the admin set them. Neither policy, Registration nor
         // Quick Connect is driven from here.
-        if (sub is null || decided == "exempt")
+        if (sub is null || decided == AccessDecision.Exempt)
         {
             return;
         }
@@ -777,7 +777,7 @@ public sealed class BillingManager
         // Only a drop from active or grace into suspended stamps SuspendedAt and sends the
         // suspension mail. A subscriber already suspended, or one who was never paying, gets no
         // second mail.
-        if (before != decided && before is "active" or "grace" && decided == "suspended")
+        if (before != decided && before is AccessDecision.Active or AccessDecision.Grace && decided == AccessDecision.Suspended)
         {
             var suspendedAt = DateTimeOffset.UtcNow;
             Store.Write(d =>
@@ -796,7 +796,7 @@ public sealed class BillingManager
 
         // Reactivation mail goes out only when SuspendedAt was set by the suspension branch above.
         // A first grant for a new account therefore does not read as "welcome back".
-        if (before != decided && before == "suspended" && AccessDecision.Allows(decided))
+        if (before != decided && before == AccessDecision.Suspended && AccessDecision.Allows(decided))
         {
             if (sub.SuspendedAt is not null)
             {
